@@ -8,6 +8,7 @@ using System.Threading;
 using Microsoft.Win32;
 using System.Net;
 using System.Xml.Serialization;
+using Logger;
 
 namespace UpdaterLib
 {

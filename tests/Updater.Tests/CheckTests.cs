@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+using UpdaterLib;
+using Xunit;
+
+namespace Updater.Tests
+{
+    public class CheckTests
+    {
+        [Fact]
+        public void CheckWithoutInstallRecordsOnlyTheProductsNewerPatches()
+        {
+            using (TestHome home = new TestHome())
+            {
+                home.AddPatch("1.9.0.0", "Old", new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                home.AddPatch("2.0.0.1", "New", new DateTime(2026, 2, 1, 0, 0, 0, DateTimeKind.Utc));
+                home.AddPatch("2.0.0.2", "Other", new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), productCode: "OTHER");
+
+                new UpdaterProcess().Update(false, true);
+
+                Assert.Equal(new[] { "2.0.0.1" }, TestHome.Missing().ConvertAll(p => p.PatchID));
+                Assert.True(File.Exists(Configuration.UpdaterStateFilePath));
+            }
+        }
+    }
+}
