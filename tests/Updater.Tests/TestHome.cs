@@ -104,6 +104,20 @@ namespace Updater.Tests
             }
         }
 
+        /// <summary>Compiles a native program at path that notes each start in path.started and sleeps, then starts it.</summary>
+        public static Process StartNative(string path)
+        {
+            string source = path + ".c";
+            File.WriteAllText(source, "#include <stdio.h>\n#include <string.h>\n#include <unistd.h>\nint main(int c, char **v) { FILE *f = fopen(strcat(v[0], \".started\"), \"a\"); fputs(\"started\\n\", f); fclose(f); sleep(60); return 0; }\n");
+            Run("gcc", "-o \"" + path + "\" \"" + source + "\"", Home);
+            Process process = Process.Start(path);
+            for (int i = 0; i < 50 && !File.Exists(path + ".started"); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            return process;
+        }
+
         public static List<UpdatePackage> Missing()
         {
             return new Operations().LoadMissingUpdates(Configuration.UpdatesMissingFilePath);
