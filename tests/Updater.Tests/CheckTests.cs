@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UpdaterLib;
 using Xunit;
@@ -20,6 +21,26 @@ namespace Updater.Tests
 
                 Assert.Equal(new[] { "2.0.0.1" }, TestHome.Missing().ConvertAll(p => p.PatchID));
                 Assert.True(File.Exists(Configuration.UpdaterStateFilePath));
+            }
+        }
+
+        [Fact]
+        public void ReportsListMissingAndInstalledPatchesAndBreakDependencyLines()
+        {
+            using (TestHome home = new TestHome())
+            {
+                UpdatePackage installed = home.AddPatch("2.0.0.1", "Installed", new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                home.AddPatch("2.0.0.2", "Missing", new DateTime(2026, 2, 1, 0, 0, 0, DateTimeKind.Utc));
+                new Operations().SaveAutoUpdatePackageData(Configuration.UpdateHistoryFilePath, new List<UpdatePackage> { installed });
+                UpdaterProcess updater = new UpdaterProcess();
+                updater.Update(false, true);
+
+                string report = updater.CreateHtmlEmail(true, false, string.Empty);
+                int installedTable = report.IndexOf("Successfully installed updates");
+                Assert.InRange(report.IndexOf("Missing.cab"), 0, installedTable);
+                Assert.True(report.IndexOf("Installed.cab") > installedTable);
+
+                Assert.Contains("first<br>second", updater.CreateHtmlEmail(false, true, "first\nsecond"));
             }
         }
     }
