@@ -1524,7 +1524,7 @@ namespace Updater
             try
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = "\"" + pathToExe + "\"";
+                startInfo.FileName = pathToExe;
                 startInfo.UseShellExecute = false;
                 Process parentProcess = Process.GetCurrentProcess();
                 startInfo.Arguments = parentProcess.Id + " " + parentProcess.ProcessName;

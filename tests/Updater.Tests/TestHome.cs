@@ -71,6 +71,13 @@ namespace Updater.Tests
                 foreach (KeyValuePair<string, string> file in files)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(work, name, file.Key)));
+                    if (file.Key.EndsWith(".exe"))
+                    {
+                        // A program given as C# source, compiled into the cab.
+                        File.WriteAllText(Path.Combine(work, name, file.Key + ".cs"), file.Value);
+                        Run("mcs", "-out:\"" + Path.Combine(work, name, file.Key) + "\" \"" + Path.Combine(work, name, file.Key + ".cs") + "\"", work);
+                        continue;
+                    }
                     File.WriteAllText(Path.Combine(work, name, file.Key), file.Value);
                 }
                 string cab = Path.Combine(Repository, patch.FileName);
