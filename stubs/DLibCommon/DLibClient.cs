@@ -65,8 +65,8 @@ namespace DLibCommon
 
         public bool StartUpdater()
         {
-            string updater = Path.Combine(folder ?? string.Empty, "Updater.exe");
-            if (string.IsNullOrEmpty(folder) || !File.Exists(updater))
+            string updater = string.IsNullOrEmpty(folder) ? null : Path.Combine(folder, "Updater.exe");
+            if (updater == null || !File.Exists(updater))
             {
                 return false;
             }
