@@ -72,6 +72,7 @@ namespace UpdaterLib
                     {
                         LANDETROLog.LogInfo("Service is running. Stop service.");
                         serviceEngine.Stop();
+                        serviceEngine.Refresh();
                     }
 
                     while (serviceEngine.Status == ServiceControllerStatus.StopPending)
@@ -356,14 +357,36 @@ namespace UpdaterLib
             return isOk;
         }
 
+        /// <summary>
+        /// Compares two build numbers part by part as numbers, so "10" is above "9"; where a part is not a
+        /// number they are compared as text.
+        /// </summary>
+        public int CompareBuildNumbers(string first, string second)
+        {
+            string[] firstParts = first.Split('.');
+            string[] secondParts = second.Split('.');
+            for (int i = 0; i < firstParts.Length && i < secondParts.Length; i++)
+            {
+                long firstPart, secondPart;
+                if (!long.TryParse(firstParts[i], out firstPart) || !long.TryParse(secondParts[i], out secondPart))
+                {
+                    return first.CompareTo(second);
+                }
+                if (firstPart != secondPart)
+                {
+                    return firstPart.CompareTo(secondPart);
+                }
+            }
+            return firstParts.Length.CompareTo(secondParts.Length);
+        }
+
         public bool IsIp(string str, out IPAddress addr)
         {
             return IPAddress.TryParse(str, out addr);
         }
 
         /// <summary>
-        /// Returns an empty list if the file is missing or cannot be deserialized. An exception
-        /// during deserialization leaves the reader open.
+        /// Returns an empty list if the file is missing or cannot be deserialized.
         /// </summary>
         public List<UpdatePackage> LoadMissingUpdates(string updatesMissingFilePath)
         {
@@ -373,10 +396,12 @@ namespace UpdaterLib
             {
                 LANDETROLog.LogInfo("Load {0}",updatesMissingFilePath);
 
-                StreamReader streamReader = new StreamReader(updatesMissingFilePath);
-                XmlSerializer serializator = new XmlSerializer(typeof(List<UpdatePackage>));
-                updates = (List<UpdatePackage>)serializator.Deserialize(streamReader);
-                streamReader.Close();
+                using (StreamReader streamReader = new StreamReader(updatesMissingFilePath))
+                {
+                    XmlSerializer serializator = new XmlSerializer(typeof(List<UpdatePackage>));
+                    updates = (List<UpdatePackage>)serializator.Deserialize(streamReader);
+                    streamReader.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -393,10 +418,12 @@ namespace UpdaterLib
             try
             {
                 LANDETROLog.LogInfo("Load {0}", updatesHistory);                
-                StreamReader streamReader = new StreamReader(updatesHistory);
-                XmlSerializer serializator = new XmlSerializer(typeof(List<UpdatePackage>));
-                installedPatches = (List<UpdatePackage>)serializator.Deserialize(streamReader);
-                streamReader.Close();
+                using (StreamReader streamReader = new StreamReader(updatesHistory))
+                {
+                    XmlSerializer serializator = new XmlSerializer(typeof(List<UpdatePackage>));
+                    installedPatches = (List<UpdatePackage>)serializator.Deserialize(streamReader);
+                    streamReader.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -429,8 +456,8 @@ namespace UpdaterLib
 
         /// <summary>
         /// Picks the highest MinRequiredDLibBuild across installed patches and keeps only the
-        /// distinct dependencies not below it. Comparison is culture-sensitive string order, so
-        /// "10" sorts before "9". With no history, both properties stay null.
+        /// distinct dependencies not below it, comparing them as build numbers. With no history, both
+        /// properties stay null.
         /// </summary>
         public Dependencies GetDependenciesOfInstalledUpdates(string updatesHistory)
         {
@@ -455,7 +482,7 @@ namespace UpdaterLib
                                 allDependencies.AddRange(patch.UpdateDependencies.DLibDependencies);
                             }
                             if (!string.IsNullOrEmpty(patch.UpdateDependencies.MinRequiredDLibBuild)
-                                && patch.UpdateDependencies.MinRequiredDLibBuild.CompareTo(minRequiredDLibBuild) >= 0)
+                                && CompareBuildNumbers(patch.UpdateDependencies.MinRequiredDLibBuild, minRequiredDLibBuild) >= 0)
                             {
                                 minRequiredDLibBuild = patch.UpdateDependencies.MinRequiredDLibBuild;
                             }
@@ -470,7 +497,7 @@ namespace UpdaterLib
                     {
                         // Example: with minimum "2.1", the dependencies "2.0" and "2.3" give only
                         // "2.3".
-                        if(dependency.CompareTo(minRequiredDLibBuild) >= 0)
+                        if(CompareBuildNumbers(dependency, minRequiredDLibBuild) >= 0)
                         {
                             finalDependencyList.Add(dependency);
                         }
@@ -492,10 +519,12 @@ namespace UpdaterLib
         {
             try
             {
-                StreamWriter streamWriter = new StreamWriter(updateConfgFilePath);
+                MemoryStream memoryStream = new MemoryStream();
+                StreamWriter streamWriter = new StreamWriter(memoryStream);
                 XmlSerializer serializator = new XmlSerializer(typeof(AutoUpdateConfiguration));
                 serializator.Serialize(streamWriter, config);
                 streamWriter.Close();
+                File.WriteAllBytes(updateConfgFilePath, memoryStream.ToArray());
             }
             catch (Exception ex)
             {
@@ -513,10 +542,12 @@ namespace UpdaterLib
             {
                 LANDETROLog.LogInfo("Load {0}", updateConfigFilePath);
 
-                StreamReader streamReader = new StreamReader(updateConfigFilePath);
-                XmlSerializer serializator = new XmlSerializer(typeof(AutoUpdateConfiguration));
-                updateConfiguration = (AutoUpdateConfiguration)serializator.Deserialize(streamReader);
-                streamReader.Close();                
+                using (StreamReader streamReader = new StreamReader(updateConfigFilePath))
+                {
+                    XmlSerializer serializator = new XmlSerializer(typeof(AutoUpdateConfiguration));
+                    updateConfiguration = (AutoUpdateConfiguration)serializator.Deserialize(streamReader);
+                    streamReader.Close();                
+                }
             }
             catch (Exception ex)
             {
@@ -530,10 +561,12 @@ namespace UpdaterLib
         {
             try
             {
-                StreamWriter streamWriter = new StreamWriter(updaterStateFilePath);
+                MemoryStream memoryStream = new MemoryStream();
+                StreamWriter streamWriter = new StreamWriter(memoryStream);
                 XmlSerializer serializator = new XmlSerializer(typeof(UpdaterState));
                 serializator.Serialize(streamWriter, state);
                 streamWriter.Close();
+                File.WriteAllBytes(updaterStateFilePath, memoryStream.ToArray());
             }
             catch (Exception ex)
             {
@@ -556,10 +589,12 @@ namespace UpdaterLib
 
                 LANDETROLog.LogInfo("Load {0}", updaterStateFilePath);
 
-                StreamReader streamReader = new StreamReader(updaterStateFilePath);
-                XmlSerializer serializator = new XmlSerializer(typeof(UpdaterState));
-                updaterState = (UpdaterState)serializator.Deserialize(streamReader);
-                streamReader.Close();
+                using (StreamReader streamReader = new StreamReader(updaterStateFilePath))
+                {
+                    XmlSerializer serializator = new XmlSerializer(typeof(UpdaterState));
+                    updaterState = (UpdaterState)serializator.Deserialize(streamReader);
+                    streamReader.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -578,10 +613,12 @@ namespace UpdaterLib
             try
             {
                 LANDETROLog.LogInfo("Save auto update package to local update history");
-                StreamWriter streamWriter = new StreamWriter(fileToWritePackageData);
+                MemoryStream memoryStream = new MemoryStream();
+                StreamWriter streamWriter = new StreamWriter(memoryStream);
                 XmlSerializer serializator = new XmlSerializer(typeof(List<UpdatePackage>));
                 serializator.Serialize(streamWriter, package);
                 streamWriter.Close();
+                File.WriteAllBytes(fileToWritePackageData, memoryStream.ToArray());
             }
             catch (Exception ex)
             {

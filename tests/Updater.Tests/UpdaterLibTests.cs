@@ -28,6 +28,12 @@ namespace Updater.Tests
 
                 Assert.Equal("2.2", dependencies.MinRequiredDLibBuild);
                 Assert.Equal(new[] { "2.3", "2.4" }, dependencies.DLibDependencies);
+
+                new Operations().SaveAutoUpdatePackageData(Configuration.UpdateHistoryFilePath, new List<UpdatePackage> { Installed("4", "2.10", "2.10"), Installed("5", "2.9", "2.9") });
+                dependencies = new Operations().GetDependenciesOfInstalledUpdates(Configuration.UpdateHistoryFilePath);
+
+                Assert.Equal("2.10", dependencies.MinRequiredDLibBuild);
+                Assert.Equal(new[] { "2.10" }, dependencies.DLibDependencies);
             }
         }
 
