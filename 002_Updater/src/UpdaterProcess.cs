@@ -406,6 +406,7 @@ namespace Updater
                         if (File.Exists(downloadToOffline))
                         {
                             LANDETROLog.LogInfo("Rename file {0} to {1}", downloadToOffline, downloadTo);
+                            File.Delete(downloadTo);
                             File.Move(downloadToOffline, downloadTo);
                         }
                         if (File.Exists(downloadTo))
@@ -504,7 +505,7 @@ namespace Updater
                     Console.WriteLine("Downloading update: {0}", update.FileName);
                     //Download Update
                     DownloadUpdate(update, pathToUpdate);
-                    if (patchDownloadRetries <= 0)
+                    if (patchDownloadRetries < 0)
                     {
                         Console.WriteLine("Unable to download update {0}!", update.UpdateURL);
                         LANDETROLog.LogWarning("Unable to download update {0}!", update.UpdateURL);
@@ -629,7 +630,7 @@ namespace Updater
                         DownloadUpdate(update, pathToUpdate);
                         break;
                     }
-                    if (patchDownloadRetries <= 0)
+                    if (patchDownloadRetries < 0)
                     {
                         LANDETROLog.LogWarning("File SHA256 or file sizez don't match and download retries are {0}", patchDownloadRetries.ToString());
                         if (File.Exists(pathToUpdate))
@@ -660,7 +661,7 @@ namespace Updater
             {
                 foreach (string dependecy in patch.Value.UpdateDependencies.DLibDependencies)
                 {
-                    if (!installedPatches.Contains(dependecy) &&  dependecy.CompareTo(buildNumber) >= 0)
+                    if (!installedPatches.Contains(dependecy) &&  commonOp.CompareBuildNumbers(dependecy, buildNumber) >= 0)
                     {                        
                         missingPatches.Add(dependecy);
                     }
@@ -728,7 +729,7 @@ namespace Updater
                     int dBuTime = dlibWaitIntervalInMinutes - retryInterval.Minutes;
                     if (dBuTime > 0)
                     {
-                        DisplayProgressInfo(11, 6, 60 + retryInterval.Minutes, "Apply updates.", "Database server is being updated...");
+                        DisplayProgressInfo(11, 6, 60 + dBuTime, "Apply updates.", "Database server is being updated...");
                     }
 
                     try
@@ -1033,7 +1034,7 @@ namespace Updater
                                     packagePath.Value.PatchID, packagePath.Value.UpdateDependencies.MinRequiredDLibBuild);
                                 LANDETROLog.LogInfo("Update: {0} requires minimum dlib build number: {1}",
                                     packagePath.Value.PatchID, packagePath.Value.UpdateDependencies.MinRequiredDLibBuild);
-                                if (packagePath.Value.UpdateDependencies.MinRequiredDLibBuild.CompareTo(DLibBuildNumber) > 0)
+                                if (commonOp.CompareBuildNumbers(packagePath.Value.UpdateDependencies.MinRequiredDLibBuild, DLibBuildNumber) > 0)
                                 {
                                     DisplayProgressInfo(11, 6, 60, "Apply updates.", "");
                                     if (!StartDLibUpdater(packagePath.Value))
@@ -1044,7 +1045,7 @@ namespace Updater
                                     Console.WriteLine("Check the database build number again after update!");
                                     LANDETROLog.LogInfo("Check the database build number again after update!");
                                     //The update already took place, but DLib still doesn't have the build number
-                                    if (packagePath.Value.UpdateDependencies.MinRequiredDLibBuild.CompareTo(DLibBuildNumber) > 0)
+                                    if (commonOp.CompareBuildNumbers(packagePath.Value.UpdateDependencies.MinRequiredDLibBuild, DLibBuildNumber) > 0)
                                     {
                                         dlibErrorMessage = System.String.Format("Cannot install update {0} because the minimum required database server build number is: {1}. Please update the database server to the latest version.",
                                             packagePath.Value.PatchID, packagePath.Value.UpdateDependencies.MinRequiredDLibBuild);
@@ -1223,6 +1224,7 @@ namespace Updater
             catch (Exception ex)
             {
                 LANDETROLog.LogError("Copy files failed {0}", ex.Message);
+                throw;
             }
         }
 
@@ -1282,8 +1284,8 @@ namespace Updater
             htmlWriter.WriteLine(BreakMessageBody);
             htmlWriter.WriteLine(BreakMessageBody);
             htmlWriter.WriteLine(ThanksStatement);
-            htmlWriter.WriteLine(EndHtmlTag);
             htmlWriter.WriteLine(EndHtmlBodyTag);
+            htmlWriter.WriteLine(EndHtmlTag);
             return htmlWriter;
         }
         public HtmlTextWriter HtmlTableMissingUpdates(HtmlTextWriter htmlWriter)
@@ -1683,6 +1685,10 @@ namespace Updater
                             catch (Exception ex)
                             {
                                 LANDETROLog.LogError("{0}", ex.Message);
+                                if (readFile != null)
+                                {
+                                    readFile.Close();
+                                }
                             }
                         }                        
                     }
@@ -1760,7 +1766,7 @@ namespace Updater
                 LANDETROLog.LogInfo("Get only the updates that match '{0}' product code from local update history", productCode);
                 foreach (UpdatePackage update in data)
                 {
-                    if (update.ProductCode == productCode && update.PatchID.CompareTo(updateConfiguration.GetBuildNumber()) >= 0)
+                    if (update.ProductCode == productCode && commonOp.CompareBuildNumbers(update.PatchID, updateConfiguration.GetBuildNumber()) >= 0)
                     {
                         updateHistory.Add(update);
                     }
@@ -1799,7 +1805,7 @@ namespace Updater
                 LANDETROLog.LogInfo("Get only the updates that match '{0}' product code from local update history", productCode);
                 foreach (UpdatePackage update in data)
                 {
-                    if (update.ProductCode == productCode && update.PatchID.CompareTo(config.GetBuildNumber()) >= 0)
+                    if (update.ProductCode == productCode && commonOp.CompareBuildNumbers(update.PatchID, config.GetBuildNumber()) >= 0)
                     {
                         updateHistory.Add(update);
                     }
@@ -1844,7 +1850,7 @@ namespace Updater
                     LANDETROLog.LogInfo("Get only the updates that match '{0}' product code from auto update information", productCode);
                     foreach (UpdatePackage update in data)
                     {
-                        if (update.ProductCode == productCode && update.PatchID.CompareTo(updateConfiguration.GetBuildNumber()) >= 0)
+                        if (update.ProductCode == productCode && commonOp.CompareBuildNumbers(update.PatchID, updateConfiguration.GetBuildNumber()) >= 0)
                         {
                             updateInfo.Add(update);
                         }
@@ -1967,16 +1973,17 @@ namespace Updater
                 foreach (IPAddress ip in address)
                 {
                     IPEndPoint ipEnd = new IPEndPoint(ip, updateConfiguration.ProxyPort);
-                    System.Net.Sockets.Socket socket =
+                    using (System.Net.Sockets.Socket socket =
                     new System.Net.Sockets.Socket(ipEnd.AddressFamily,
                     System.Net.Sockets.SocketType.Stream,
-                    System.Net.Sockets.ProtocolType.Tcp);
-
-                    socket.Connect(ipEnd);
-
-                    if (socket.Connected)
+                    System.Net.Sockets.ProtocolType.Tcp))
                     {
-                        return true;
+                        socket.Connect(ipEnd);
+
+                        if (socket.Connected)
+                        {
+                            return true;
+                        }
                     }
                 }
             }

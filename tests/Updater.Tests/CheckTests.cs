@@ -16,10 +16,11 @@ namespace Updater.Tests
                 home.AddPatch("1.9.0.0", "Old", new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc));
                 home.AddPatch("2.0.0.1", "New", new DateTime(2026, 2, 1, 0, 0, 0, DateTimeKind.Utc));
                 home.AddPatch("2.0.0.2", "Other", new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), productCode: "OTHER");
+                home.AddPatch("10.0.0.0", "Major", new DateTime(2026, 4, 1, 0, 0, 0, DateTimeKind.Utc));
 
                 new UpdaterProcess().Update(false, true);
 
-                Assert.Equal(new[] { "2.0.0.1" }, TestHome.Missing().ConvertAll(p => p.PatchID));
+                Assert.Equal(new[] { "2.0.0.1", "10.0.0.0" }, TestHome.Missing().ConvertAll(p => p.PatchID));
                 Assert.True(File.Exists(Configuration.UpdaterStateFilePath));
             }
         }

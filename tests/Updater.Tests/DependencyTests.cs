@@ -27,12 +27,14 @@ namespace Updater.Tests
             return patch;
         }
 
-        [Fact]
-        public void PatchIsAppliedWhenTheServerMeetsItsDependencies()
+        [Theory]
+        [InlineData("3.0.0.0")]
+        [InlineData("10.0.0.0")]
+        public void PatchIsAppliedWhenTheServerMeetsItsDependencies(string serverBuild)
         {
             using (TestHome home = new TestHome())
             {
-                DependentPatch(home, "3.0.0.0", "3.0.0.1");
+                DependentPatch(home, serverBuild, "3.0.0.1");
 
                 new UpdaterProcess().Update(true, true);
 

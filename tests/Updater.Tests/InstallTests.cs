@@ -59,6 +59,22 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void FailedCopyFailsTheInstallAndThePatchIsNotRecorded()
+        {
+            using (TestHome home = new TestHome())
+            {
+                Directory.CreateDirectory(Beside("clash.txt"));
+                home.AddPatch("2.0.0.1", "Clash", Date, new Dictionary<string, string> { { "clash.txt", "x" } });
+
+                new UpdaterProcess().Update(true, true);
+
+                Directory.Delete(Beside("clash.txt"));
+                Assert.Empty(new Operations().GetInstalledUpdatesById(Configuration.UpdateHistoryFilePath));
+                Assert.False(new Operations().LoadAutoUpdateConfiguration(Configuration.UpdateConfigFilePath).UpdatesInstalled);
+            }
+        }
+
+        [Fact]
         public void AutomaticInstallRunsUnlessTheUiIsOpen()
         {
             using (TestHome home = new TestHome())
@@ -121,6 +137,22 @@ namespace Updater.Tests
 
                 Assert.True(File.Exists(Beside("sub/offline.txt")));
                 Assert.Equal(new[] { "2.0.0.1" }, new Operations().GetInstalledUpdatesById(Configuration.UpdateHistoryFilePath));
+            }
+        }
+
+        [Fact]
+        public void ListServedNotGzipFallsBackToTheEarlierList()
+        {
+            using (TestHome home = new TestHome())
+            {
+                Clean("sub/earlier.txt");
+                home.AddPatch("2.0.0.1", "Earlier", Date, Files("earlier"));
+                new UpdaterProcess().Update(false, true);
+                File.WriteAllText(Path.Combine(home.Repository, "UpdateInfo.xml.gz"), "<html>Not found</html>");
+
+                new UpdaterProcess().Update(true, true);
+
+                Assert.True(File.Exists(Beside("sub/earlier.txt")));
             }
         }
 
