@@ -92,6 +92,7 @@ namespace UpdaterLib
 
                 try
                 {
+                    serviceEngine.Refresh();
                     if (serviceEngine.Status == ServiceControllerStatus.Stopped)
                     {
                         isOk = true;

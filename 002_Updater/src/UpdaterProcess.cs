@@ -399,7 +399,7 @@ namespace Updater
                             DownloadFile(updateConfiguration.UpdateInfoDownloadURL(), downloadTo);
                         }
                     }
-                    if (configDownloadRetries <= 0)
+                    if (configDownloadRetries < 0)
                     {
                         Console.WriteLine("Unable to download {0}! Offline update will be performed!", updateConfiguration.UpdateInfoDownloadURL());
                         LANDETROLog.LogInfo("Unable to download {0}! Offline update will be performed!", updateConfiguration.UpdateInfoDownloadURL());
