@@ -67,7 +67,7 @@ namespace Updater
         private string DLibBuildNumber = string.Empty;
 
         private const string offline = ".offline";
-        private const string cabExtention = ".cab";
+        private const string cabExtension = ".cab";
         private const string executerPath = "cmd.exe";
         private const string cmdArguments = "/c ";
         private const string expand = "expand";
@@ -78,22 +78,22 @@ namespace Updater
         private const string customerDBInstructionMessage = "The database server [{0}] that you are currently using is not up to date!";
         private const string upgradeWaitMessage = "Please wait while the database server is being updated...";
         private const string failedToUpdateDBServer = "Failed to update database server";
-        private const string sucessfullyUpdatedDB = "Successfully updated database server [{0}]";
+        private const string successfullyUpdatedDB = "Successfully updated database server [{0}]";
         private const string cannotInstallDBDependency = "The update(s) you are trying to install contain dependencies to the database server.";
         private const string pingingDBServer = "Pinging database server {0}...";
         private const string pingSuccessful = "Ping successfull.";
-        private const string cannotInstallDBServerOfflime = "The update cannot be installed. The database server that you are currently using is offline. In order for the update process to work you need to start your database server.";
-        private const string GetDBBuildNumber = "Get database server {0} build number";
-        private const string DBBuildNumber = "Database server build number is: {0}";
+        private const string cannotInstallDBServerOffline = "The update cannot be installed. The database server that you are currently using is offline. In order for the update process to work you need to start your database server.";
+        private const string gettingDBBuildNumber = "Get database server {0} build number";
+        private const string dbBuildNumberMessage = "Database server build number is: {0}";
         private const string dbMissingMethodException = "\nFailed to get the databases build number. Check error message! The database server is an older version whitch is incompatible with this version of EventsManager.\nIf this is the case, please update your database server.\nError message: {0}";
         private const string dbAssumptionException = "\nFailed to get the databases build number. Check error message!\nAssuming the database server is an older version whitch is incompatible with this version of EventsManager.\nIf this is the case, please update your database server.\nError message: {0}";
         private const string updateInstallFailedDB = "The update cannot be installed. The database server that you are currently using is an older version and must be updated. Please update the database server to the latest version.";
         private const string checkingDBInstalledUpdates = "Get the list of installed updates on the database server.";
-        private const string instaledUpdatesMissingMethodException = "\nFailed to get installed updates list. Check error message! The database server is an older version whitch is incompatible with this version of EventsManager.\nIf this is the case, please update your database server.\nError message: {0}";
-        private const string instalessUpdatesDBAssumptionException = "\nFailed to get installed updates list. Check error message!\nAssuming the database server is an older version whitch is incompatible with this version of EventsManager.\nIf this is the case, please update your database server.\nError message: {0}";
+        private const string installedUpdatesMissingMethodException = "\nFailed to get installed updates list. Check error message! The database server is an older version whitch is incompatible with this version of EventsManager.\nIf this is the case, please update your database server.\nError message: {0}";
+        private const string installedUpdatesDBAssumptionException = "\nFailed to get installed updates list. Check error message!\nAssuming the database server is an older version whitch is incompatible with this version of EventsManager.\nIf this is the case, please update your database server.\nError message: {0}";
         private const string savingChangesNotifyAdmin = "Save changes and notify administrator.";
 
-        private static readonly TimeSpan dlibWaitIntervalInterval = new TimeSpan(0, 10, 0);
+        private static readonly TimeSpan dlibWaitInterval = new TimeSpan(0, 10, 0);
         private const int dlibWaitTime = 5000;
         private const int dlibWaitIntervalInMinutes = 10;
 
@@ -117,9 +117,9 @@ namespace Updater
         private const string HeaderInstalledUpdates = "<td style=\"background-color:rgb(224,224,224);font-family:arial;\"><b>File Name</b></td><td style=\"background-color:rgb(224,224,224);font-family:arial;\"><b>Install Date</b></td><td style=\"background-color:rgb(224,224,224);font-family:arial;\"><b>Patch ID</b></td><td style=\"background-color:rgb(224,224,224);font-family:arial;\"><b>Description</b></td>";
         private const string RowValueMissingUpdates = "<td style=\"font-family:arial;\">{0}</td><td style=\"font-family:arial;\">{1}</td><td style=\"font-family:arial;\">{2}</td><td style=\"font-family:arial;\">{3}</td>";
         private const string RowValueInstalledUpdates = "<td style=\"font-family:arial;\">{0}</td><td style=\"font-family:arial;\">{1}</td><td style=\"font-family:arial;\">{2}</td><td style=\"font-family:arial;\">{3}</td>";
-        private const string pHtml = "<p style=\"font-family:arial;\">For more information on how to install missing updates, refer to our <a href=\"http://kb.example/articles/KBID001447\">Knowledge Base</a></p>";
-        private const string MessageBodyb = "<p style=\"font-family:arial;\"><b>";
-        private const string EndMessageBodyb = "</b></p>";
+        private const string KnowledgeBaseMessage = "<p style=\"font-family:arial;\">For more information on how to install missing updates, refer to our <a href=\"http://kb.example/articles/KBID001447\">Knowledge Base</a></p>";
+        private const string StartBoldMessageBody = "<p style=\"font-family:arial;\"><b>";
+        private const string EndBoldMessageBody = "</b></p>";
 
         public UpdaterProcess()
         {
@@ -450,7 +450,7 @@ namespace Updater
         public void UpdateInstallProcedure(bool getMissingPatches)
         {
             string pathToExtracted;
-            bool updateDownlaoded = true;
+            bool updateDownloaded = true;
             int updatersCount = 0;
 
             //If the getMissingPatches value is true then we look for updates in UpdateInfo
@@ -484,7 +484,7 @@ namespace Updater
                         LANDETROLog.LogError("Invalid patch file name: {0}", update.FileName);
                         Console.WriteLine("Abort update procedure!");
                         LANDETROLog.LogWarning("Abort update procedure!");
-                        updateDownlaoded = false;
+                        updateDownloaded = false;
                         break;
                     }
                     string offlinePathToPatch = pathToUpdate + offline;
@@ -525,7 +525,7 @@ namespace Updater
                             LANDETROLog.LogWarning("File {0} not found!", pathToUpdate);
                             Console.WriteLine("Abort update procedure!");
                             LANDETROLog.LogWarning("Abort update procedure!");
-                            updateDownlaoded = false;
+                            updateDownloaded = false;
                             break;
                         }
                         
@@ -544,7 +544,7 @@ namespace Updater
                         LANDETROLog.LogError("Failed to extract patch: {0}", pathToUpdate);
                         Console.WriteLine("Abort update procedure!");
                         LANDETROLog.LogWarning("Abort update procedure!");
-                        updateDownlaoded = false;
+                        updateDownloaded = false;
                         break;
                     }
 
@@ -578,7 +578,7 @@ namespace Updater
                         patchDownloadRetries = 3;
                     }
                 }
-                if (updateDownlaoded == true)
+                if (updateDownloaded == true)
                 {
                     LANDETROLog.LogInfo("There are {0} updater updates", updatersCount.ToString());
                     InstallUpdates();
@@ -659,11 +659,11 @@ namespace Updater
             List<string> missingPatches = new List<string>();
             try
             {
-                foreach (string dependecy in patch.Value.UpdateDependencies.DLibDependencies)
+                foreach (string dependency in patch.Value.UpdateDependencies.DLibDependencies)
                 {
-                    if (!installedPatches.Contains(dependecy) &&  commonOp.CompareBuildNumbers(dependecy, buildNumber) >= 0)
+                    if (!installedPatches.Contains(dependency) &&  commonOp.CompareBuildNumbers(dependency, buildNumber) >= 0)
                     {                        
-                        missingPatches.Add(dependecy);
+                        missingPatches.Add(dependency);
                     }
                 }
             }
@@ -720,16 +720,16 @@ namespace Updater
             DisplayProgressInfo(11, 6, 60, "Apply updates.", "Database server is being updated...");
             if (DLibClient.GetServer().StartUpdater())
             {
-                DateTime retryTime = DateTime.UtcNow.Add(dlibWaitIntervalInterval);
+                DateTime retryTime = DateTime.UtcNow.Add(dlibWaitInterval);
                 while (retryTime >= DateTime.UtcNow)
                 {
                     //5 seconds 
                     System.Threading.Thread.Sleep(dlibWaitTime);
                     TimeSpan retryInterval = retryTime - DateTime.UtcNow;
-                    int dBuTime = dlibWaitIntervalInMinutes - retryInterval.Minutes;
-                    if (dBuTime > 0)
+                    int elapsedMinutes = dlibWaitIntervalInMinutes - retryInterval.Minutes;
+                    if (elapsedMinutes > 0)
                     {
-                        DisplayProgressInfo(11, 6, 60 + dBuTime, "Apply updates.", "Database server is being updated...");
+                        DisplayProgressInfo(11, 6, 60 + elapsedMinutes, "Apply updates.", "Database server is being updated...");
                     }
 
                     try
@@ -759,8 +759,8 @@ namespace Updater
                 SaveAndNotify(patch, dlibMessage, dlibErrorMessage);
                 return false;
             }
-            Console.WriteLine(sucessfullyUpdatedDB, DLibClient.ServerHost);
-            LANDETROLog.LogInfo(sucessfullyUpdatedDB, DLibClient.ServerHost);
+            Console.WriteLine(successfullyUpdatedDB, DLibClient.ServerHost);
+            LANDETROLog.LogInfo(successfullyUpdatedDB, DLibClient.ServerHost);
             return true;
         }
 
@@ -780,7 +780,7 @@ namespace Updater
             catch (Exception ex)
             {
                 errorMessage += System.String.Format("\n Unable to ping the configured database server {0}. Check if database server is running.", DLibClient.ServerHost);
-                message = cannotInstallDBServerOfflime;
+                message = cannotInstallDBServerOffline;
                 LANDETROLog.LogError(errorMessage);
                 LANDETROLog.LogException(ex);
                 Console.WriteLine(errorMessage);
@@ -791,11 +791,11 @@ namespace Updater
             try
             {
                 //if we can not get the dlib buildnumber the install procedure should throw an exception
-                Console.WriteLine(GetDBBuildNumber, DLibClient.ServerHost);
-                LANDETROLog.LogInfo(GetDBBuildNumber, DLibClient.ServerHost);
+                Console.WriteLine(gettingDBBuildNumber, DLibClient.ServerHost);
+                LANDETROLog.LogInfo(gettingDBBuildNumber, DLibClient.ServerHost);
                 DLibBuildNumber = DLibClient.GetServer().GetDatabaseBuildNumber();
-                Console.WriteLine(DBBuildNumber, DLibBuildNumber);
-                LANDETROLog.LogInfo(DBBuildNumber, DLibBuildNumber);
+                Console.WriteLine(dbBuildNumberMessage, DLibBuildNumber);
+                LANDETROLog.LogInfo(dbBuildNumberMessage, DLibBuildNumber);
 
             }
             catch(MissingMethodException ex)
@@ -834,7 +834,7 @@ namespace Updater
             }
             catch (MissingMethodException ex)
             {
-                errorMessage = errorMessage + string.Format(instaledUpdatesMissingMethodException, ex.Message);
+                errorMessage = errorMessage + string.Format(installedUpdatesMissingMethodException, ex.Message);
                 message = updateInstallFailedDB;
                 Console.Write(errorMessage);
                 LANDETROLog.LogError(errorMessage);
@@ -842,7 +842,7 @@ namespace Updater
             }
             catch (RemotingException ex)
             {
-                errorMessage = errorMessage + string.Format(instalessUpdatesDBAssumptionException, ex.Message);
+                errorMessage = errorMessage + string.Format(installedUpdatesDBAssumptionException, ex.Message);
                 message = updateInstallFailedDB;
                 Console.Write(errorMessage);
                 LANDETROLog.LogError(errorMessage);
@@ -1122,7 +1122,7 @@ namespace Updater
                         }
 
                         //update the installed patches in updateInfo to have installedate
-                        UpdatePatchHistory(patch + cabExtention);
+                        UpdatePatchHistory(patch + cabExtension);
                         DeleteDirectory(pathToFiles);
                     }
                     else
@@ -1157,7 +1157,7 @@ namespace Updater
                             {
                                 LANDETROLog.LogError("Failed to move file: {0}, {1}", pathToUpdaterUpdateExe, ex.Message);
                             }
-                            SaveState(DateTime.UtcNow, true, packagePath.Key, patch + cabExtention, false);
+                            SaveState(DateTime.UtcNow, true, packagePath.Key, patch + cabExtension, false);
                             StartUpdateInstaller(Configuration.UpdateInstallerExePath);
 
                             allUpdatesInstalled = false;
@@ -1338,7 +1338,7 @@ namespace Updater
             return htmlWriter;
         }
 
-        public string CreateHtmlEmail(bool forMissingUpdates, bool forDependency, string dependecyErrorMessage)
+        public string CreateHtmlEmail(bool forMissingUpdates, bool forDependency, string dependencyErrorMessage)
         {
             string htmlEmail = string.Empty;
             StringWriter stringWriter = new StringWriter();
@@ -1347,19 +1347,19 @@ namespace Updater
             if (forMissingUpdates)
             {
                 HtmlTableMissingUpdates(htmlWriter);
-                htmlWriter.WriteLine(pHtml);
+                htmlWriter.WriteLine(KnowledgeBaseMessage);
                 htmlWriter.WriteLine(BreakMessageBody);
                 HtmlTableInstalledUpdates(htmlWriter);
             }
             else if (forDependency)
             {
-                if (dependecyErrorMessage.Contains('\n'))
+                if (dependencyErrorMessage.Contains('\n'))
                 {
-                    htmlWriter.Write(MessageBodyb + dependecyErrorMessage.Replace("\n", "<br>") + EndMessageBodyb);
+                    htmlWriter.Write(StartBoldMessageBody + dependencyErrorMessage.Replace("\n", "<br>") + EndBoldMessageBody);
                 }
                 else
                 {
-                    htmlWriter.Write(MessageBodyb + dependecyErrorMessage + EndMessageBodyb);
+                    htmlWriter.Write(StartBoldMessageBody + dependencyErrorMessage + EndBoldMessageBody);
                 }
                 htmlWriter.WriteLine(BreakMessageBody);
             }
@@ -1545,12 +1545,12 @@ namespace Updater
 
         public void SaveAndNotify(UpdatePackage patch, string reason, string dlibErrorMessage)
         {
-            List<UpdatePackage> massingUpdatesFile = new List<UpdatePackage>();
-            massingUpdatesFile = commonOp.LoadMissingUpdates(Configuration.UpdatesMissingFilePath);
+            List<UpdatePackage> missingUpdatesFile = new List<UpdatePackage>();
+            missingUpdatesFile = commonOp.LoadMissingUpdates(Configuration.UpdatesMissingFilePath);
             patch.Message = reason;
-            massingUpdatesFile.Add(patch);
+            missingUpdatesFile.Add(patch);
             SaveState(DateTime.UtcNow, false, string.Empty, string.Empty, false);
-            commonOp.SaveAutoUpdatePackageData(Configuration.UpdatesMissingFilePath, massingUpdatesFile);
+            commonOp.SaveAutoUpdatePackageData(Configuration.UpdatesMissingFilePath, missingUpdatesFile);
             //notify the administrator
             string messageBody = string.Empty;
             messageBody = CreateHtmlEmail(false, true, dlibErrorMessage);
