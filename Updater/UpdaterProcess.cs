@@ -93,7 +93,7 @@ namespace Updater
         private const string installedUpdatesDBAssumptionException = "\nFailed to get installed updates list. Check error message!\nAssuming the database server is an older version whitch is incompatible with this version of EventsManager.\nIf this is the case, please update your database server.\nError message: {0}";
         private const string savingChangesNotifyAdmin = "Save changes and notify administrator.";
 
-        private static readonly TimeSpan dlibWaitInterval = new TimeSpan(0, 10, 0);
+        private static readonly TimeSpan dlibWaitInterval = new TimeSpan(0, dlibWaitIntervalInMinutes, 0);
         private const int dlibWaitTime = 5000;
         private const int dlibWaitIntervalInMinutes = 10;
 
@@ -199,8 +199,7 @@ namespace Updater
                                 commonOp.SaveAutoUpdatePackageData(Configuration.UpdatesMissingFilePath, updatesMissing);
                                 if (updateConfiguration.SendAlertsToAdministrator)
                                 {
-                                    string messageBody = string.Empty;
-                                    messageBody = CreateHtmlEmail(true, false, string.Empty);
+                                    string messageBody = CreateHtmlEmail(true, false, string.Empty);
                                     SendMail(ASSUpdateStatusMessageSubject, messageBody, true);
                                 }
                             }
@@ -1545,15 +1544,13 @@ namespace Updater
 
         public void SaveAndNotify(UpdatePackage patch, string reason, string dlibErrorMessage)
         {
-            List<UpdatePackage> missingUpdatesFile = new List<UpdatePackage>();
-            missingUpdatesFile = commonOp.LoadMissingUpdates(Configuration.UpdatesMissingFilePath);
+            List<UpdatePackage> missingUpdatesFile = commonOp.LoadMissingUpdates(Configuration.UpdatesMissingFilePath);
             patch.Message = reason;
             missingUpdatesFile.Add(patch);
             SaveState(DateTime.UtcNow, false, string.Empty, string.Empty, false);
             commonOp.SaveAutoUpdatePackageData(Configuration.UpdatesMissingFilePath, missingUpdatesFile);
             //notify the administrator
-            string messageBody = string.Empty;
-            messageBody = CreateHtmlEmail(false, true, dlibErrorMessage);
+            string messageBody = CreateHtmlEmail(false, true, dlibErrorMessage);
             LANDETROLog.LogInfo("Send email to notify!");
             SendMail(ASSUpdateStatusDependencyMessageSubject, messageBody, true);
 

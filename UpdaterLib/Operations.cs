@@ -124,7 +124,7 @@ namespace UpdaterLib
             try
             {
                 // Can't find the host executable using the services API because there isn't any method in 
-                string execPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\" + serviceName, "ImagePath", (object)null);
+                string execPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\" + serviceName, "ImagePath", null);
                 isOk = !String.IsNullOrEmpty(execPath);
                 if (isOk)
                 {                    
@@ -247,11 +247,9 @@ namespace UpdaterLib
         {
             processName = Path.GetFileNameWithoutExtension(processName);
 
-            bool isOk = false;
-
             Process[] proc = Process.GetProcesses();
 
-            isOk = proc.Any(p => p.ProcessName.ToLowerInvariant() == processName.ToLowerInvariant());
+            bool isOk = proc.Any(p => p.ProcessName.ToLowerInvariant() == processName.ToLowerInvariant());
             
             LANDETROLog.LogInfo("Process -> {0} is opened = {1}", processName, isOk.ToString());
             
