@@ -29,7 +29,7 @@ namespace UpdaterLib
     }
 
     /// <summary>
-    /// Minimum build plus the list of library dependencies, both compared as plain strings when
+    /// Minimum build plus the list of library dependencies, both compared as build numbers when
     /// merged.
     /// </summary>
     public class Dependencies
