@@ -399,7 +399,6 @@ namespace UpdaterLib
                 {
                     XmlSerializer serializator = new XmlSerializer(typeof(List<UpdatePackage>));
                     updates = (List<UpdatePackage>)serializator.Deserialize(streamReader);
-                    streamReader.Close();
                 }
             }
             catch (Exception ex)
@@ -421,7 +420,6 @@ namespace UpdaterLib
                 {
                     XmlSerializer serializator = new XmlSerializer(typeof(List<UpdatePackage>));
                     installedPatches = (List<UpdatePackage>)serializator.Deserialize(streamReader);
-                    streamReader.Close();
                 }
             }
             catch (Exception ex)
@@ -545,7 +543,6 @@ namespace UpdaterLib
                 {
                     XmlSerializer serializator = new XmlSerializer(typeof(AutoUpdateConfiguration));
                     updateConfiguration = (AutoUpdateConfiguration)serializator.Deserialize(streamReader);
-                    streamReader.Close();                
                 }
             }
             catch (Exception ex)
@@ -592,7 +589,6 @@ namespace UpdaterLib
                 {
                     XmlSerializer serializator = new XmlSerializer(typeof(UpdaterState));
                     updaterState = (UpdaterState)serializator.Deserialize(streamReader);
-                    streamReader.Close();
                 }
             }
             catch (Exception ex)
